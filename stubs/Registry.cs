@@ -75,8 +75,6 @@ public sealed class RegistryKey : IDisposable
 
     public object? GetValue(string? name) => GetValue(name, null, RegistryValueOptions.None);
 
-    public object? GetValue(string? name, object? defaultValue) => GetValue(name, defaultValue, RegistryValueOptions.None);
-
     public object? GetValue(string? name, object? defaultValue, RegistryValueOptions options)
     {
         var value = Find(name);

@@ -9,7 +9,7 @@ namespace RightClickWrangler.Services;
 /// </summary>
 public sealed class ContextMenuManager
 {
-    private const string BlockedPath = @"Software\Microsoft\Windows\CurrentVersion\Shell Extensions\Blocked";
+    internal const string BlockedPath = @"Software\Microsoft\Windows\CurrentVersion\Shell Extensions\Blocked";
     private const int ShcneAssocChanged = 0x08000000;
 
     private readonly BackupService _backup;

@@ -10,14 +10,12 @@ namespace RightClickWrangler.Services;
 /// </summary>
 public sealed class DiagnosticsService
 {
-    private const string BlockedPath = @"Software\Microsoft\Windows\CurrentVersion\Shell Extensions\Blocked";
-
     public void ApplyFix(DiagnosticIssue issue)
     {
         switch (issue.FixKind)
         {
             case DiagnosticFixKind.BlockShellExtension:
-                using (var blocked = Registry.CurrentUser.CreateSubKey(BlockedPath))
+                using (var blocked = Registry.CurrentUser.CreateSubKey(ContextMenuManager.BlockedPath))
                     blocked.SetValue(BracedClsid(issue), issue.Title);
                 break;
             case DiagnosticFixKind.DisableStaticCommand:
@@ -49,7 +47,7 @@ public sealed class DiagnosticsService
                     throw new InvalidOperationException("The issue names neither a Clsid nor a RegistryPath to repair.");
                 if (!string.IsNullOrWhiteSpace(issue.Clsid))
                 {
-                    using var blocked = Registry.CurrentUser.OpenSubKey(BlockedPath, true);
+                    using var blocked = Registry.CurrentUser.OpenSubKey(ContextMenuManager.BlockedPath, true);
                     blocked?.DeleteValue(BracedClsid(issue), false);
                 }
                 if (!string.IsNullOrWhiteSpace(issue.RegistryPath))
