@@ -83,10 +83,9 @@ public partial class MenuPackManagerWindow : Window
             var pack = _packService.Load(dialog.FileName);
             var preview = string.Join("\n", pack.Commands.Take(12).Select(x => $"• {x.Name}  [{x.ScopeClass}]  →  {x.Command} {x.Arguments}".Trim())
                 .Concat(pack.Menus.Take(8).Select(x => $"• Submenu: {x.Name}  [{x.ScopeClass}]")));
-            // Previews are capped at 12 commands and 8 submenus, so up to 20 lines. The note only
-            // appears when the combined total is over 20. For example, 15 commands and 2 menus
-            // shows 12 plus 2 with no note, even though 3 commands are hidden.
-            var suffix = pack.Commands.Count + pack.Menus.Count > 20 ? "\n• …additional items not shown" : string.Empty;
+            // Previews are capped at 12 commands and 8 submenus, so up to 20 lines. The note
+            // appears whenever either list is cut.
+            var suffix = pack.Commands.Count > 12 || pack.Menus.Count > 8 ? "\n• …additional items not shown" : string.Empty;
             var message = $@"{pack.Name}
 
 {pack.Description}

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
@@ -317,9 +318,48 @@ public sealed class ShellEntryIdentityService
     private static string? TryGetSigner(string path)
     {
         // Any failure, such as an unsigned file, an unreadable file or a bad signature, gives null
-        // rather than an exception. The simple name of the signing certificate's subject is used.
-        try { using X509Certificate2 cert = new(X509Certificate.CreateFromSignedFile(path)); return cert.GetNameInfo(X509NameType.SimpleName, false); }
+        // rather than an exception. The name is only read once Windows has verified the signature
+        // over the file's content; a certificate copied into another binary gives null. The
+        // simple name of the signing certificate's subject is used.
+        try
+        {
+            if (!HasValidSignature(path)) return null;
+            using X509Certificate2 cert = new(X509Certificate.CreateFromSignedFile(path)); return cert.GetNameInfo(X509NameType.SimpleName, false);
+        }
         catch { return null; }
+    }
+
+    private static bool HasValidSignature(string path)
+    {
+        IntPtr filePath = Marshal.StringToHGlobalUni(path);
+        IntPtr fileInfo = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+        try
+        {
+            Marshal.StructureToPtr(new WinTrustFileInfo { Size = (uint)Marshal.SizeOf<WinTrustFileInfo>(), FilePath = filePath }, fileInfo, false);
+            // No UI, no revocation check, a file to verify and no state kept after the call.
+            WinTrustData data = new() { Size = (uint)Marshal.SizeOf<WinTrustData>(), UIChoice = 2, UnionChoice = 1, File = fileInfo };
+            Guid genericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+            return WinVerifyTrust(IntPtr.Zero, ref genericVerifyV2, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(fileInfo);
+            Marshal.FreeHGlobal(filePath);
+        }
+    }
+
+    [DllImport("wintrust.dll")]
+    private static extern int WinVerifyTrust(IntPtr window, ref Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustFileInfo { public uint Size; public IntPtr FilePath; public IntPtr FileHandle; public IntPtr KnownSubject; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public uint Size; public IntPtr PolicyCallbackData; public IntPtr SipClientData; public uint UIChoice; public uint RevocationChecks;
+        public uint UnionChoice; public IntPtr File; public uint StateAction; public IntPtr StateData; public IntPtr UrlReference;
+        public uint ProviderFlags; public uint UIContext; public IntPtr SignatureSettings;
     }
 
     private static string? PublisherFromSigner(string? signer) => Clean(signer);
