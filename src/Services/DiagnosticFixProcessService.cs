@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using RightClickWrangler.Models;
 
 namespace RightClickWrangler.Services;
@@ -18,33 +19,33 @@ public sealed class DiagnosticFixProcessService
     /// Parent and helper share these options, so enums written as strings and names in any letter
     /// case read back the same way on both sides.
     /// </summary>
-    private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new System.Text.Json.JsonSerializerOptions
+    private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
     {
         WriteIndented = true,
         PropertyNameCaseInsensitive = true,
-        Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
+        Converters = { new JsonStringEnumConverter() }
     };
 
-    public async System.Threading.Tasks.Task<DiagnosticFixProcessResult> ApplyAsync(DiagnosticIssue issue,
+    public async Task<DiagnosticFixProcessResult> ApplyAsync(DiagnosticIssue issue,
         TimeSpan timeout,
-        System.Threading.CancellationToken cancellationToken)
+        CancellationToken cancellationToken)
     {
-        var directory = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "RightClick Wrangler", "DiagnosticFixes");
-        System.IO.Directory.CreateDirectory(directory);
+        var directory = Path.Combine(Path.GetTempPath(), "RightClick Wrangler", "DiagnosticFixes");
+        Directory.CreateDirectory(directory);
         // The GUID keeps request and result files for calls running at the same time from clashing
         // in the shared temp folder.
         var token = Guid.NewGuid().ToString("N");
-        var requestPath = System.IO.Path.Combine(directory, "request-" + token + ".json");
-        var resultPath = System.IO.Path.Combine(directory, "result-" + token + ".json");
-        await System.IO.File.WriteAllTextAsync(requestPath, JsonSerializer.Serialize(issue, JsonOptions), cancellationToken);
+        var requestPath = Path.Combine(directory, "request-" + token + ".json");
+        var resultPath = Path.Combine(directory, "result-" + token + ".json");
+        await File.WriteAllTextAsync(requestPath, JsonSerializer.Serialize(issue, JsonOptions), cancellationToken);
 
-        System.Diagnostics.Process? process = null;
+        Process? process = null;
         try
         {
             var startInfo = BuildStartInfo(requestPath, resultPath);
-            process = System.Diagnostics.Process.Start(startInfo) ?? throw new InvalidOperationException("RightClick Wrangler could not start the isolated safe-fix helper.");
-            using var timeoutSource = new System.Threading.CancellationTokenSource(timeout);
-            using var linkedSource = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutSource.Token);
+            process = Process.Start(startInfo) ?? throw new InvalidOperationException("RightClick Wrangler could not start the isolated safe-fix helper.");
+            using var timeoutSource = new CancellationTokenSource(timeout);
+            using var linkedSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutSource.Token);
             try
             {
                 await process.WaitForExitAsync(linkedSource.Token);
@@ -63,11 +64,11 @@ public sealed class DiagnosticFixProcessService
                 return DiagnosticFixProcessResult.TimeoutResult($"The repair did not finish within {Math.Ceiling(timeout.TotalSeconds):0} seconds and was stopped so Wrangler could continue.");
             }
 
-            if (System.IO.File.Exists(resultPath))
+            if (File.Exists(resultPath))
             {
                 // The result file is read with no token, because the helper has already exited and
                 // the read must finish even if the caller cancels now.
-                var result = JsonSerializer.Deserialize<DiagnosticFixProcessResult>(await System.IO.File.ReadAllTextAsync(resultPath, System.Threading.CancellationToken.None), JsonOptions);
+                var result = JsonSerializer.Deserialize<DiagnosticFixProcessResult>(await File.ReadAllTextAsync(resultPath, CancellationToken.None), JsonOptions);
                 // A literal "null" or empty-object result falls through to the exit code, so the
                 // caller always gets an outcome.
                 if (result != null)
@@ -111,7 +112,7 @@ public sealed class DiagnosticFixProcessService
         DiagnosticFixProcessResult result;
         try
         {
-            var issue = JsonSerializer.Deserialize<DiagnosticIssue>(System.IO.File.ReadAllText(requestPath), JsonOptions)
+            var issue = JsonSerializer.Deserialize<DiagnosticIssue>(File.ReadAllText(requestPath), JsonOptions)
                 ?? throw new InvalidDataException("The diagnostic repair request was empty or invalid.");
             var diagnostics = new DiagnosticsService();
             diagnostics.ApplyFix(issue);
@@ -125,8 +126,8 @@ public sealed class DiagnosticFixProcessService
 
         try
         {
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(resultPath)!);
-            System.IO.File.WriteAllText(resultPath, JsonSerializer.Serialize(result, JsonOptions));
+            Directory.CreateDirectory(Path.GetDirectoryName(resultPath)!);
+            File.WriteAllText(resultPath, JsonSerializer.Serialize(result, JsonOptions));
         }
         catch (Exception ex)
         {
@@ -139,16 +140,16 @@ public sealed class DiagnosticFixProcessService
         return result.Success ? 0 : 1;
     }
 
-    private static System.Diagnostics.ProcessStartInfo BuildStartInfo(string requestPath, string resultPath)
+    private static ProcessStartInfo BuildStartInfo(string requestPath, string resultPath)
     {
         var executable = Environment.ProcessPath ?? throw new InvalidOperationException("RightClick Wrangler could not locate its current process.");
         var command = "--apply-diagnostic-fix " + Quote(requestPath) + " " + Quote(resultPath);
         // Under the dotnet host, the current process path names the host rather than the app, so
         // the assembly path has to come first in the arguments.
-        var runningUnderDotnet = (System.IO.Path.GetFileName(executable) ?? string.Empty).StartsWith("dotnet", StringComparison.OrdinalIgnoreCase);
-        var assemblyPath = System.IO.Path.Combine(AppContext.BaseDirectory, Assembly.GetExecutingAssembly().GetName().Name + ".dll");
+        var runningUnderDotnet = (Path.GetFileName(executable) ?? string.Empty).StartsWith("dotnet", StringComparison.OrdinalIgnoreCase);
+        var assemblyPath = Path.Combine(AppContext.BaseDirectory, Assembly.GetExecutingAssembly().GetName().Name + ".dll");
         var arguments = runningUnderDotnet ? Quote(assemblyPath) + " " + command : command;
-        return new System.Diagnostics.ProcessStartInfo
+        return new ProcessStartInfo
         {
             FileName = executable,
             Arguments = arguments,
@@ -159,7 +160,7 @@ public sealed class DiagnosticFixProcessService
         };
     }
 
-    private static void TryKill(System.Diagnostics.Process process)
+    private static void TryKill(Process process)
     {
         try { if (!process.HasExited) process.Kill(entireProcessTree: true); }
         catch
@@ -170,7 +171,7 @@ public sealed class DiagnosticFixProcessService
 
     private static void TryDelete(string path)
     {
-        try { if (System.IO.File.Exists(path)) System.IO.File.Delete(path); }
+        try { if (File.Exists(path)) File.Delete(path); }
         catch
         {
             // Cleanup never decides whether the repair succeeded.
