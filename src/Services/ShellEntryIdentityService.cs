@@ -324,7 +324,8 @@ public sealed class ShellEntryIdentityService
         try
         {
             if (!HasValidSignature(path)) return null;
-            using X509Certificate2 cert = new(X509Certificate.CreateFromSignedFile(path)); return cert.GetNameInfo(X509NameType.SimpleName, false);
+            using X509Certificate2 cert = new(X509Certificate.CreateFromSignedFile(path));
+            return cert.GetNameInfo(X509NameType.SimpleName, false);
         }
         catch { return null; }
     }
